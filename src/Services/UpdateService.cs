@@ -68,6 +68,25 @@ internal sealed class UpdateService
         return release.Version > CurrentVersion ? release : null;
     }
 
+    internal async Task<UpdateApproval?> ReadApprovalAsync(CancellationToken cancellationToken = default)
+    {
+        using var request = CreateRequest(LatestReleaseUri);
+        using var response = await _httpClient.SendAsync(request, cancellationToken);
+        response.EnsureSuccessStatusCode();
+        var json = await response.Content.ReadAsStringAsync(cancellationToken);
+        using var document = JsonDocument.Parse(json);
+        var approved = document.RootElement.TryGetProperty("approved", out var approvedElement) && approvedElement.ValueKind == JsonValueKind.True;
+        return UpdateApproval.FromExplicitChoice(approved, ParseLatestRelease(json));
+    }
+
+    internal static bool ApprovalMatches(ReleaseUpdate release, UpdateApproval? approval)
+    {
+        if (approval is null) return false;
+        try { approval.EnsureMatches(release.Version); }
+        catch (InvalidOperationException) { return false; }
+        return true;
+    }
+
     internal async Task<PreparedUpdate> DownloadAndPrepareAsync(ReleaseUpdate release, UpdateApproval approval, IProgress<double>? progress = null, CancellationToken cancellationToken = default)
     {
         approval.EnsureMatches(release.Version);
@@ -81,8 +100,8 @@ internal sealed class UpdateService
             var expectedHash = await DownloadExpectedHashAsync(release.ChecksumUri, cancellationToken);
             await DownloadFileAsync(release.DownloadUri, zipPath, progress, cancellationToken);
             var actualHash = await ComputeSha256Async(zipPath, cancellationToken);
-            if (!CryptographicOperations.FixedTimeEquals(Convert.FromHexString(expectedHash), Convert.FromHexString(actualHash))) throw new InvalidDataException("The update checksum did not match the published release.");
-            if (!VerifyReleaseSignature(release, actualHash)) throw new InvalidDataException("The update signature is invalid.");
+            if (!CryptographicOperations.FixedTimeEquals(Convert.FromHexString(expectedHash), Convert.FromHexString(actualHash))) throw new UpdateException("The update checksum did not match the published release.");
+            if (!VerifyReleaseSignature(release, actualHash)) throw new UpdateException("The update signature is invalid.");
 
             var payloadDirectory = ExtractReleaseArchive(zipPath, extractDirectory);
             return new PreparedUpdate(release.Version, updateRoot, payloadDirectory);
@@ -182,7 +201,7 @@ internal sealed class UpdateService
         try
         {
             using var ecdsa = ECDsa.Create();
-            ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String("MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEKounWXNTPbeWH0dEKijZHLm9fWgwRKuJbzEa/YR7j0L3VWCqpUbkUpy5PXraIx54iTux4Mp15jcSSIId7qZTBw=="), out var consumed);
+            ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(UpdateSigningKey.SubjectPublicKeyInfoBase64), out var consumed);
             if (consumed == 0) return false;
             return ecdsa.VerifyData(Encoding.UTF8.GetBytes(payload), release.Signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
         }

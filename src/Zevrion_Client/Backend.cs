@@ -63,7 +63,7 @@ namespace QuareNo
                 if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(hash, backupHash))
                     throw new AccountStorageException("The account backup could not be verified.");
 
-                storage.Write(source);
+                storage.Write(source, XboxAuthNet.Game.Accounts.JsonStorage.JsonXboxGameAccountManager.DefaultSerializerOption);
                 var migrated = storage.ReadAsJsonNode() as System.Text.Json.Nodes.JsonObject;
                 if (migrated is null || !System.Text.Json.Nodes.JsonNode.DeepEquals(source, migrated))
                     throw new AccountStorageException("The migrated account data could not be verified.");

@@ -54,6 +54,14 @@ namespace QuareNo
         }
     }
 
+    internal sealed class UpdateException : Exception
+    {
+        internal UpdateException(string message)
+            : base(message)
+        {
+        }
+    }
+
     internal enum AuthenticationFailureKind
     {
         Network,

@@ -88,10 +88,10 @@ public partial class MainWindow : Window
                     SetStatus($"Downloading Zalmeza Client {update.Version.ToString(3)}...", 3);
                     var progress = new Progress<double>(percent =>
                         SetStatus($"Downloading Zalmeza Client {update.Version.ToString(3)}...", 3 + percent * 0.90));
-                    var prepared = await _updateService.DownloadAndPrepareAsync(update, progress);
+                    var prepared = await _updateService.DownloadAndPrepareAsync(update, approval!, progress);
 
                     SetStatus("Restarting to install the update...", 96);
-                    _updateService.StartUpdater(prepared, approval!);
+                    UpdateService.StartInstaller(prepared, approval!);
                     Close();
                     return;
                 }
