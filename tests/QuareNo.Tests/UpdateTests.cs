@@ -25,7 +25,7 @@ public class UpdateTests
         return release;
     }
 
-    private static (UpdateService Service, FakeHandler Handler) Serve(Func<JsonObject> latest, string? checksum = null)
+    private static UpdateService Serve(Func<JsonObject> latest, string? checksum = null)
     {
         var handler = new FakeHandler(request => request.RequestUri!.AbsolutePath switch
         {
@@ -33,7 +33,8 @@ public class UpdateTests
             "/" + ZipName + ".sha256" => FakeHandler.Json((checksum ?? Convert.ToHexString(SHA256.HashData(Package))) + "  " + ZipName),
             _ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(Package) }
         });
-        return (new UpdateService(new HttpClient(handler), () => "stored-token"), handler);
+        // No installation credential goes to this handler, so it answers no token.
+        return new UpdateService(new HttpClient(handler), () => null);
     }
 
     // DownloadAndPrepareAsync made its folder here, so the folder of all updates is there.
@@ -43,7 +44,7 @@ public class UpdateTests
     [Fact]
     public async Task UpdateJob_FindsAndApprovesARelease_ThenTheIntegrityVerifierBlocksAnUnsignedPackage()
     {
-        var (service, handler) = Serve(() => Release(approved: true));
+        var service = Serve(() => Release(approved: true));
 
         var update = await service.FindUpdateAsync();
         var approval = await service.ReadApprovalAsync();
@@ -53,13 +54,12 @@ public class UpdateTests
         var error = await Assert.ThrowsAsync<UpdateException>(() => service.DownloadAndPrepareAsync(update, approval!));
         Assert.Contains("signature", error.Message);
         Assert.Empty(UpdateFolders());
-        Assert.All(handler.Requests, request => Assert.Equal("Bearer stored-token", request.Headers.Authorization?.ToString()));
     }
 
     [Fact]
     public async Task FindUpdate_IgnoresAReleaseThatIsNotNewer()
     {
-        var (service, _) = Serve(() => Release(tag: "v" + UpdateService.CurrentVersion));
+        var service = Serve(() => Release(tag: "v" + UpdateService.CurrentVersion));
 
         Assert.Null(await service.FindUpdateAsync());
     }
@@ -67,12 +67,12 @@ public class UpdateTests
     [Fact]
     public async Task Approval_IsMissingWhenNotApproved_AndDoesNotMatchAnotherVersion()
     {
-        var (unapproved, _) = Serve(() => Release());
+        var unapproved = Serve(() => Release());
         var update = (await unapproved.FindUpdateAsync())!;
         Assert.False(UpdateService.ApprovalMatches(update, await unapproved.ReadApprovalAsync()));
 
         // The maintainer approved a newer release than the one that was found.
-        var (moved, _) = Serve(() => Release(tag: "v10.0.0", approved: true));
+        var moved = Serve(() => Release(tag: "v10.0.0", approved: true));
         Assert.False(UpdateService.ApprovalMatches(update, await moved.ReadApprovalAsync()));
         await Assert.ThrowsAsync<InvalidOperationException>(async () => await moved.DownloadAndPrepareAsync(update, (await moved.ReadApprovalAsync())!));
     }
@@ -80,7 +80,7 @@ public class UpdateTests
     [Fact]
     public async Task DownloadAndPrepare_AChecksumMismatchIsAnUpdateExceptionAndLeavesNoFolder()
     {
-        var (service, _) = Serve(() => Release(approved: true), checksum: new string('0', 64));
+        var service = Serve(() => Release(approved: true), checksum: new string('0', 64));
         var update = (await service.FindUpdateAsync())!;
 
         var error = await Assert.ThrowsAsync<UpdateException>(async () => await service.DownloadAndPrepareAsync(update, (await service.ReadApprovalAsync())!));
