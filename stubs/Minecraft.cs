@@ -12,7 +12,7 @@ namespace CmlLib.Core
     {
         public MinecraftPath(string basePath) => BasePath = Path.GetFullPath(basePath);
 
-        public string BasePath { get; }
+        internal string BasePath { get; }
 
         internal string VersionProfile(string versionName) =>
             Path.Combine(BasePath, "versions", versionName, versionName + ".json");
@@ -28,7 +28,7 @@ namespace CmlLib.Core
 
         public static MinecraftLauncherParameters CreateDefault(MinecraftPath path) => new(path);
 
-        public MinecraftPath MinecraftPath { get; }
+        internal MinecraftPath MinecraftPath { get; }
 
         public LocalJsonVersionLoader VersionLoader { get; set; }
     }
