@@ -91,7 +91,7 @@ internal sealed class UpdateService
     {
         approval.EnsureMatches(release.Version);
         var updateRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QuareNo", "updates", Guid.NewGuid().ToString("N"));
-        var zipPath = Path.Combine(updateRoot, release.AssetName);
+        var zipPath = Path.Combine(updateRoot, Path.GetFileName(release.AssetName));
         var extractDirectory = Path.Combine(updateRoot, "package");
         Directory.CreateDirectory(updateRoot);
 

@@ -90,6 +90,20 @@ public class UpdateTests
     }
 
     [Fact]
+    public async Task DownloadAndPrepare_WritesAnAssetNameWithFolderPartsInsideItsOwnFolder()
+    {
+        var release = Release(approved: true);
+        release["assets"]!.AsArray()[0]!["name"] = "../" + ZipName;
+        release["assets"]!.AsArray()[1]!["name"] = "../" + ZipName + ".sha256";
+        var service = Serve(() => release);
+        var update = (await service.FindUpdateAsync())!;
+
+        await Assert.ThrowsAsync<UpdateException>(async () => await service.DownloadAndPrepareAsync(update, (await service.ReadApprovalAsync())!));
+
+        Assert.Empty(UpdateFolders());
+    }
+
+    [Fact]
     public void ParseLatestRelease_RefusesAnIncompleteOrForeignRelease()
     {
         var noZip = Release();
