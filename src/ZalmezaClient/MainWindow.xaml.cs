@@ -935,8 +935,8 @@ public partial class MainWindow : Window
         public override string ToString() => Username;
     }
 
-    private sealed record GameVersionItem(string Version, bool HasEllazaMods)
+    private sealed record GameVersionItem(string Version, bool HasBundledMods)
     {
-        public override string ToString() => HasEllazaMods ? $"{Version}  (ZALMEZA CLIENT)" : Version;
+        public override string ToString() => HasBundledMods ? $"{Version}  (ZALMEZA CLIENT)" : Version;
     }
 }
