@@ -119,7 +119,7 @@ internal sealed class SecureXboxGameAccountManager : IXboxGameAccountManager
         _loaded = true;
     }
 
-    private void LoadFromJson(System.Text.Json.Nodes.JsonNode? node)
+    private void LoadFromJson(JsonNode? node)
     {
         _accounts.Clear();
         if (node is null)
@@ -127,14 +127,14 @@ internal sealed class SecureXboxGameAccountManager : IXboxGameAccountManager
             return;
         }
 
-        if (node is not System.Text.Json.Nodes.JsonObject gameAccounts)
+        if (node is not JsonObject gameAccounts)
         {
             throw new AccountStorageException("The encrypted account store has an unsupported format.", null);
         }
 
-        foreach ((_, System.Text.Json.Nodes.JsonNode? value) in gameAccounts)
+        foreach ((_, JsonNode? value) in gameAccounts)
         {
-            if (value is not System.Text.Json.Nodes.JsonObject accountNode)
+            if (value is not JsonObject accountNode)
             {
                 continue;
             }
